@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -10,6 +11,33 @@ namespace DesktopPdfSigner
         public bool Success { get; set; }
         public string Message { get; set; }
         public string RemotePath { get; set; }
+    }
+
+    public class LoginResult
+    {
+        public bool Success { get; set; }
+        public string Message { get; set; }
+        public string AuthMode { get; set; }
+        public string Token { get; set; }
+        public int UserId { get; set; }
+        public string UserName { get; set; }
+        public string UserSurname { get; set; }
+        public string Email { get; set; }
+        public string TC { get; set; }
+        public string EImzaSerino { get; set; }
+        public string ApiKey { get; set; }
+        public string BaseUrl { get; set; }
+        public string ApiBaseUrl { get; set; }
+        public bool CompanyApiKeyUpdated { get; set; }
+    }
+
+    public class BelgelerResult
+    {
+        public bool Success { get; set; }
+        public string Message { get; set; }
+        public int Status { get; set; }
+        public int Count { get; set; }
+        public List<BelgeItem> Belgeler { get; set; } = new List<BelgeItem>();
     }
 
     public class BelgeItem

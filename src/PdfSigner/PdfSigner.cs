@@ -4,6 +4,7 @@ using DesktopPdfSigner.Signing;
 using iTextSharp.text.pdf;
 using iTextSharp.text.pdf.security;
 using Org.BouncyCastle.X509;
+using X509Certificate = Org.BouncyCastle.X509.X509Certificate;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -138,7 +139,7 @@ namespace DesktopPdfSigner.PdfSigner
                     DesktopPdfSigner.Infrastructure.SignWorkerTrace.Mark("SIGNDETACHED_START", "EstimatedSize=" + 32768);
                     lock (lockSign)
                     {
-                        MakeSignature.SignDetached(signatureAppearance, externalSignature, Bouncychain, crlList, ocsp, null, 32768, CryptoStandard.CMS);
+                        MakeSignature.SignDetached(signatureAppearance, externalSignature, Bouncychain, crlList, ocsp, null, 32768, CryptoStandard.Cms);
                     }
                     DesktopPdfSigner.Infrastructure.SignWorkerTrace.Mark("SIGNDETACHED_DONE", request?.id);
                     WriteLog("SignDetached tamamlandi");
