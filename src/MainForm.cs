@@ -58,8 +58,9 @@ namespace DesktopPdfSigner
                 Dock = DockStyle.Bottom, Height = 52, Padding = new Padding(24, 6, 24, 6),
                 BackColor = Color.White, ForeColor = ModernUi.TextColor, Text = "Hazır."
             };
-            loginPanel = new Panel { Dock = DockStyle.Fill };
-            mainPanel = new Panel { Dock = DockStyle.Fill, Visible = false };
+            // Paneller ilk boyutlarıyla kurulur; çapalar (Anchor) bu boyuta göre hesaplanır.
+            loginPanel = new Panel { Size = new Size(1000, 628), Dock = DockStyle.Fill };
+            mainPanel = new Panel { Size = new Size(1000, 628), Dock = DockStyle.Fill, Visible = false };
 
             // Giriş ekranı
             AddLabel(loginPanel, "Vizyon Bireysel İmza", 24, 16, 600, 36).Font = new Font("Segoe UI", 16F, FontStyle.Bold);

@@ -25,14 +25,10 @@ namespace VelriTia.Tests
             Environment.SetEnvironmentVariable("SOFTHSM2_CONF", Path.Combine(dir, "softhsm2.conf"));
         }
 
-        public static Dictionary<string, string> Settings(string mode = "Pkcs11")
+        /// <summary>App.config'teki SigningMode yerine profilin çalışma ayarı.</summary>
+        public static Dictionary<string, string> Mode(string mode)
         {
-            return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
-            {
-                ["SigningMode"] = mode,
-                ["Pkcs11LibraryPath"] = "/usr/lib/softhsm/libsofthsm2.so",
-                ["Pkcs11TokenLabel"] = Label
-            };
+            return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { ["SigningMode"] = mode };
         }
     }
 
@@ -41,7 +37,7 @@ namespace VelriTia.Tests
         private const string Purpose = "ValidatedSigningPipe.v1";
 
         /// <summary>Yardımcı işlemin Run döngüsünü, ana pencerenin gönderdiği çerçevelerle çalıştırır.</summary>
-        private static List<string> Worker(params ValidatedSigningWorker.Frame[] frames)
+        internal static List<string> Worker(params ValidatedSigningWorker.Frame[] frames)
         {
             TextReader input = Console.In;
             TextWriter output = Console.Out;
@@ -60,7 +56,7 @@ namespace VelriTia.Tests
             return answers.ToString().Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries).ToList();
         }
 
-        private static ValidatedSigningWorker.Frame Frame(string command, PdfRequestDTO request)
+        internal static ValidatedSigningWorker.Frame Frame(string command, PdfRequestDTO request)
         {
             return new ValidatedSigningWorker.Frame { Command = command, Request = request };
         }
@@ -68,7 +64,7 @@ namespace VelriTia.Tests
         [Fact]
         public void WorkerScansValidatesAndSignsWithTheCard()
         {
-            Account.KeyMode(5, settings: SoftHsmCard.Settings());
+            Account.KeyMode(5);
             string scan = Assert.Single(Worker(Frame("scan", new PdfRequestDTO())));
             Assert.StartsWith("cards:", scan);
             var card = Assert.Single(JsonConvert.DeserializeObject<List<CardInfo>>(ProtectedStore.Unprotect(scan.Substring(6), Purpose)));
@@ -94,14 +90,14 @@ namespace VelriTia.Tests
             Account.Run("openssl", "pkcs12 -export -legacy -passout pass:1234 -inkey " + dir + "/k.pem -in " + dir + "/c.pem -out " + dir + "/s.pfx");
             Account.Run("certmgr", "-add -c -p 1234 My " + dir + "/s.pfx");
             string thumbprint = new X509Certificate2(dir + "/c.pem").Thumbprint;
-            Account.KeyMode(5, settings: SoftHsmCard.Settings("WindowsStore"));
+            Account.KeyMode(5, settings: SoftHsmCard.Mode("WindowsStore"));
 
             var signer = new DesktopPdfSigner.PdfSigner.PdfSigner();
             var request = new PdfRequestDTO { CertificateThumbprint = thumbprint, id = "depo" };
             signer.ValidatePin(request);
             Account.AssertSigned(signer.SignPDF(request, Account.Pdf("Depo raporu")));
 
-            Account.KeyMode(5, settings: SoftHsmCard.Settings("Esya"));
+            Account.KeyMode(5, settings: SoftHsmCard.Mode("Esya"));
             Assert.Contains("ESYA", Assert.Throws<InvalidOperationException>(() => new DesktopPdfSigner.PdfSigner.PdfSigner().SignPDF(request, Account.Pdf("x"))).Message);
         }
     }
