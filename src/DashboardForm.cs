@@ -335,7 +335,7 @@ namespace DesktopPdfSigner
             this.panelCardToday.SuspendLayout();
             this.panelCardTotal.SuspendLayout();
             this.panelChart.SuspendLayout();
-            ((System.ComponentModel.ISupportInitialize)(this.chartMonthly)).BeginInit();
+            try { ((System.ComponentModel.ISupportInitialize)(this.chartMonthly)).BeginInit(); } catch (NotImplementedException) { } // Mono: Chart uygulanmamış
             this.panelHistory.SuspendLayout();
             this.SuspendLayout();
             // 
@@ -625,7 +625,7 @@ namespace DesktopPdfSigner
             this.panelCardTotal.ResumeLayout(false);
             this.panelChart.ResumeLayout(false);
             this.panelChart.PerformLayout();
-            ((System.ComponentModel.ISupportInitialize)(this.chartMonthly)).EndInit();
+            try { ((System.ComponentModel.ISupportInitialize)(this.chartMonthly)).EndInit(); } catch (NotImplementedException) { }
             this.panelHistory.ResumeLayout(false);
             this.panelHistory.PerformLayout();
             this.ResumeLayout(false);

@@ -197,8 +197,9 @@ namespace DesktopPdfSigner
             }
             catch (Exception ex)
             {
-                AppLogger.Warn("[MainForm] " + ex.GetType().Name + (ex is CardOperationException
-                    ? " " + ((CardOperationException)ex).Code : ex is ApiFailure ? " HTTP " + ((ApiFailure)ex).Status : ""));
+                AppLogger.Warn("[MainForm] " + (ex is CardOperationException ? "Kart: " + ((CardOperationException)ex).Code
+                    : ex is ApiFailure ? "API: HTTP " + ((ApiFailure)ex).Status
+                    : ex is InvalidOperationException ? ex.GetType().Name : ex.ToString()));
                 SetStatus(Describe(ex));
             }
             finally
