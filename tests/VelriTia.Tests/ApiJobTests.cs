@@ -125,6 +125,13 @@ namespace VelriTia.Tests
             string token = KeyLogin();
             Assert.True(api.VerifyTokenAsync(token).Result);
             Assert.Equal("7f7cccc8226b3034be4ec3431f2940a9fe9a15a1", RuntimeSiteConfig.DesktopApiKey);
+            Assert.Throws<ApiFailure>(() => RuntimeSiteConfig.WithCompanyKey(RuntimeSiteConfig.Current, "iki parca"));
+            Assert.Contains("HTTP 401", api.LoginWithSiteConfigAsync(RuntimeSiteConfig.WithCompanyKey(RuntimeSiteConfig.Current, "yanlis-firma")).Result.Message);
+            Assert.True(api.RegisterSerialAsync(token, "KART-SERI", "Test Imzaci", "", "").Result);
+            var again = api.LoginWithSiteConfigAsync(RuntimeSiteConfig.WithCompanyKey(RuntimeSiteConfig.Current, "")).Result;
+            Assert.True(again.Success, again.Message);
+            Assert.Equal("KART-SERI", again.EImzaSerino);
+            token = KeyLogin();
             Assert.Equal(new[] { 5001, 5002 }, Queue(token).ConvertAll(r => r.FormId));
             Assert.Equal(5003, Assert.Single(api.GetImzaHataliBelgelerAsync(token).Result.Belgeler).FormId);
 

@@ -56,6 +56,30 @@ namespace VelriTia.Tests
         }
 
         [Fact]
+        public void ProfilesAreSavedOpenedAndRemovedWithoutDetayTokens()
+        {
+            foreach (var old in ProfileManager.LoadProfiles()) ProfileManager.RemoveProfile(old.Id);
+            Account.KeyMode(5);
+            var key = ProfileManager.SaveOrUpdateProfile(RuntimeSiteConfig.Current, SessionManager.CurrentSession);
+            var detayConfig = new RuntimeSiteConfig.SiteConfigData { Website = BireyselImzaApi.DetayBase + "/", AuthMode = "DetayIndividual", UserId = "9" };
+            var detay = ProfileManager.SaveOrUpdateProfile(detayConfig, new SessionManager.SessionData { AuthMode = "DetayIndividual", Token = "gizli", UserId = 9, Email = "A@Example.com" });
+            Assert.Null(detay.Session.Token);
+            Assert.Equal(2, ProfileManager.LoadProfiles().Count);
+
+            ProfileManager.ActivateProfile(detay);
+            Assert.True(RuntimeSiteConfig.IsDetay);
+            Assert.False(SessionManager.IsLoggedIn);
+            ProfileManager.ActivateProfile(key);
+            Assert.False(RuntimeSiteConfig.IsDetay);
+            Assert.Equal("token-5", SessionManager.CurrentSession.Token);
+
+            ProfileManager.RemoveProfile(key.Id);
+            Assert.Equal(detay.Id, Assert.Single(ProfileManager.LoadProfiles()).Id);
+            SessionManager.Logout();
+            Assert.False(SessionManager.IsLoggedIn);
+        }
+
+        [Fact]
         public void ReceiptSurvivesRoundTripAndIsRefusedWhenFileChanges()
         {
             Account.KeyMode(5);

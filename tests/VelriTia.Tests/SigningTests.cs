@@ -82,6 +82,30 @@ namespace VelriTia.Tests
         }
 
         [Fact]
+        public void ProgramRunsTheWorkerWhenStartedWithItsFlag()
+        {
+            // Yardımcı işlem VelriTia.exe.config'i okur; kart ayarları profilin çalışma ayarlarından gelir.
+            var settings = SoftHsmCard.Mode("Pkcs11");
+            settings["Pkcs11LibraryPath"] = "/usr/lib/softhsm/libsofthsm2.so";
+            settings["Pkcs11TokenLabel"] = SoftHsmCard.Label;
+            Account.KeyMode(5, settings: settings);
+            var info = new System.Diagnostics.ProcessStartInfo("mono", "VelriTia.exe --secure-sign-worker")
+            {
+                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true,
+                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory
+            };
+            using (var worker = System.Diagnostics.Process.Start(info))
+            {
+                worker.StandardInput.WriteLine(ProtectedStore.Protect(JsonConvert.SerializeObject(Frame("scan", new PdfRequestDTO())), Purpose));
+                worker.StandardInput.Close();
+                string answer = worker.StandardOutput.ReadLine();
+                worker.WaitForExit();
+                Assert.Equal(0, worker.ExitCode);
+                Assert.Equal("12345678901", JsonConvert.DeserializeObject<List<CardInfo>>(ProtectedStore.Unprotect(answer.Substring(6), Purpose))[0].TC);
+            }
+        }
+
+        [Fact]
         public void WindowsStoreModeSignsWithCertificateFromMonoStore()
         {
             string dir = Account.TempDir();
