@@ -287,9 +287,9 @@ namespace DesktopPdfSigner
             return true;
         }
 
-        private static string KeyLoginMessage(LoginResult result)
+        private static string KeyLoginMessage(LoginResult result, string done = "Giriş yapıldı.")
         {
-            return "Giriş yapıldı." + (result.CompanyApiKeyUpdated ? " Firma API anahtarı sunucudan güncellendi." : "");
+            return done + (result.CompanyApiKeyUpdated ? " Firma API anahtarı sunucudan güncellendi." : "");
         }
 
         private async Task LoginWithKeyAsync()
@@ -367,7 +367,7 @@ namespace DesktopPdfSigner
             LoginResult result = await api.LoginWithSiteConfigAsync(next);
             if (!SaveKeyLogin(result)) return;
             txtCompanyKey.Clear();
-            await AfterLoginAsync("Firma anahtarı kaydedildi." + (result.CompanyApiKeyUpdated ? " Firma API anahtarı sunucudan güncellendi." : ""));
+            await AfterLoginAsync(KeyLoginMessage(result, "Firma anahtarı kaydedildi."));
         }
 
         /// <summary>
