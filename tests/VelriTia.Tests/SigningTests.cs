@@ -109,11 +109,16 @@ namespace VelriTia.Tests
         public void WindowsStoreModeSignsWithCertificateFromMonoStore()
         {
             string dir = Account.TempDir();
-            Account.Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 30 -subj /CN=Depo\\ Imzaci/serialNumber=10987654321 -addext keyUsage=critical,digitalSignature,nonRepudiation -keyout "
-                + dir + "/k.pem -out " + dir + "/c.pem");
-            Account.Run("openssl", "pkcs12 -export -legacy -passout pass:1234 -inkey " + dir + "/k.pem -in " + dir + "/c.pem -out " + dir + "/s.pfx");
-            Account.Run("certmgr", "-add -c -p 1234 My " + dir + "/s.pfx");
-            string thumbprint = new X509Certificate2(dir + "/c.pem").Thumbprint;
+            string thumbprint = null;
+            // Mono'nun deposu, private exponent'i kısa çıkan bazı RSA anahtarlarının (~1/60) private key'ini yükleyemiyor: anahtar yeniden üretilir.
+            for (int attempt = 0; attempt < 5 && !WindowsCertificateSignatureProvider.ListUsableCertificates().Any(c => c.Thumbprint == thumbprint); attempt++)
+            {
+                Account.Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 30 -subj /CN=Depo\\ Imzaci/serialNumber=10987654321 -addext keyUsage=critical,digitalSignature,nonRepudiation -keyout "
+                    + dir + "/k.pem -out " + dir + "/c.pem");
+                Account.Run("openssl", "pkcs12 -export -legacy -passout pass:1234 -inkey " + dir + "/k.pem -in " + dir + "/c.pem -out " + dir + "/s.pfx");
+                Account.Run("certmgr", "-add -c -p 1234 My " + dir + "/s.pfx");
+                thumbprint = new X509Certificate2(dir + "/c.pem").Thumbprint;
+            }
             Account.KeyMode(5, settings: SoftHsmCard.Mode("WindowsStore"));
 
             var signer = new DesktopPdfSigner.PdfSigner.PdfSigner();
