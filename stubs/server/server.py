@@ -225,12 +225,16 @@ class Handler(BaseHTTPRequestHandler):
             raise Failure(401, "company API key missing or wrong")
         return self.bearer_user()
 
+    def mode_user(self):
+        """Routes both modes share: key mode also needs the company key."""
+        return (self.key_user() if self.mode == "key" else self.bearer_user())[0]
+
     def log_message(self, fmt, *args):
         sys.stderr.write("%s %-5s %s\n" % (time.strftime("%H:%M:%S"), self.mode, fmt % args))
 
     # ---- shared by both modes ----
     def upload(self):
-        user, _ = self.key_user() if self.mode == "key" else self.bearer_user()
+        user = self.mode_user()
         fields, files = self.form()
         try:
             form_id = int(fields.get("form_id") or fields.get("pdf_id"))
@@ -251,7 +255,7 @@ class Handler(BaseHTTPRequestHandler):
             self.send_json(200, {"ok": True, "completed": False})
 
     def signed_notice(self, form_id, type_):
-        user, _ = self.key_user() if self.mode == "key" else self.bearer_user()
+        user = self.mode_user()
         report = self.state.find(self.mode, user["id"], form_id=int(form_id), type=int(type_))
         self.state.notice(report)
         if self.mode == "key":
@@ -260,7 +264,7 @@ class Handler(BaseHTTPRequestHandler):
             self.send_json(200, "1")
 
     def card_serial(self):
-        user, _ = self.key_user() if self.mode == "key" else self.bearer_user()
+        user = self.mode_user()
         serino = str(self.json_body().get("serino") or "").strip()
         if not serino:
             raise Failure(422, "serino is required")
