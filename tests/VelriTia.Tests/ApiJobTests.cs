@@ -160,7 +160,7 @@ namespace VelriTia.Tests
         {
             string token = KeyLogin();
             var scan = SigningTests.Worker(SigningTests.Frame("scan", new PdfRequestDTO()));
-            var card = JsonConvert.DeserializeObject<List<CardInfo>>(ProtectedStore.Unprotect(scan[0].Substring(6), "ValidatedSigningPipe.v1"))[0];
+            var card = JsonConvert.DeserializeObject<List<CardInfo>>(ProtectedStore.Unprotect(scan[0].Substring(6), SigningTests.Purpose))[0];
             var receipts = new ReceiptStore();
             var frames = new List<ValidatedSigningWorker.Frame> { SigningTests.Frame("validate", new PdfRequestDTO { DonglePassword = SoftHsmCard.Pin, CertificateThumbprint = card.SerialNumber }) };
             var reports = Queue(token);

@@ -34,7 +34,7 @@ namespace VelriTia.Tests
 
     public class SigningTests : IClassFixture<SoftHsmCard>
     {
-        private const string Purpose = "ValidatedSigningPipe.v1";
+        internal const string Purpose = "ValidatedSigningPipe.v1";
 
         /// <summary>Yardımcı işlemin Run döngüsünü, ana pencerenin gönderdiği çerçevelerle çalıştırır.</summary>
         internal static List<string> Worker(params ValidatedSigningWorker.Frame[] frames)
