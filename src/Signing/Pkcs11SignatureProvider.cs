@@ -49,6 +49,7 @@ namespace DesktopPdfSigner.Signing {
         public static CertificateLocation ResolvePublicCertificateLocation(string certificateSelector, string libraryPath, string tokenSelector, string slotSelector) {
             var resolvedLibraryPath = ResolveLibraryPath(libraryPath);
             lock (Pkcs11Lock) {
+                ClearSessionCacheLocked();
                 var factories = new Pkcs11InteropFactories();
                 using (var pkcs11 = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, resolvedLibraryPath, AppType.MultiThreaded)) {
                     var publicCandidates = ReadCertificateCandidatesFromMatchingSlots(pkcs11, tokenSelector, slotSelector).Where(c => IsUsableCertificate(c.Certificate)).ToList();
@@ -83,6 +84,7 @@ namespace DesktopPdfSigner.Signing {
         public static List<X509Certificate2> GetPublicCertificates(string libraryPath, string tokenSelector, string slotSelector) {
             var resolvedLibraryPath = ResolveLibraryPath(libraryPath);
             lock (Pkcs11Lock) {
+                ClearSessionCacheLocked();
                 var factories = new Pkcs11InteropFactories();
                 using (var pkcs11 = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, resolvedLibraryPath, AppType.MultiThreaded)) {
                     var slots = pkcs11.GetSlotList(SlotsType.WithTokenPresent).Where(s => MatchesSlot(s, tokenSelector, slotSelector)).ToList();
@@ -100,6 +102,7 @@ namespace DesktopPdfSigner.Signing {
         public static List<CertificateLocation> GetPublicCertificateLocations(string libraryPath, string tokenSelector, string slotSelector) {
             var resolvedLibraryPath = ResolveLibraryPath(libraryPath);
             lock (Pkcs11Lock) {
+                ClearSessionCacheLocked();
                 var factories = new Pkcs11InteropFactories();
                 using (var pkcs11 = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, resolvedLibraryPath, AppType.MultiThreaded)) {
                     return ReadCertificateCandidatesFromMatchingSlots(pkcs11, tokenSelector, slotSelector).Where(c => IsUsableCertificate(c.Certificate)).Select(ToLocation).ToList();
@@ -183,6 +186,7 @@ namespace DesktopPdfSigner.Signing {
             }
         }
 
+        // Kutuphane yeniden yuklenmeden once cagrilir: kapanan kutuphane (C_Finalize) onbellekteki oturumu da gecersiz kilar.
         private static void ClearSessionCacheLocked() {
             if (cachedSession == null) {
                 return;
@@ -248,6 +252,7 @@ namespace DesktopPdfSigner.Signing {
             }
 
             lock (Pkcs11Lock) {
+                ClearSessionCacheLocked();
                 var factories = new Pkcs11InteropFactories();
                 using (var pkcs11 = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, libraryPath, AppType.MultiThreaded)) {
                     var slot = ResolveSlot(pkcs11, tokenSelector, slotSelector);
@@ -279,6 +284,7 @@ namespace DesktopPdfSigner.Signing {
         private static CertificateCandidate FindCertificate(string libraryPath, string pin, string selector, string tokenSelector, string slotSelector) {
             CertificateCandidate selected;
             lock (Pkcs11Lock) {
+                ClearSessionCacheLocked();
                 var factories = new Pkcs11InteropFactories();
                 using (var pkcs11 = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, libraryPath, AppType.MultiThreaded)) {
                     var signingCandidates = ReadCertificateCandidatesFromMatchingSlots(pkcs11, tokenSelector, slotSelector).Where(c => IsUsableCertificate(c.Certificate)).ToList();
