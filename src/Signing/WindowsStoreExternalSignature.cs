@@ -28,18 +28,19 @@ namespace DesktopPdfSigner.Signing
 
         public byte[] Sign(byte[] message)
         {
+            HashAlgorithmName hashName = new HashAlgorithmName(_hashAlgorithm.Replace("-", string.Empty).ToUpperInvariant());
             using (RSA rsa = _certificate.GetRSAPrivateKey())
             {
                 if (rsa != null)
                 {
-                    return rsa.SignData(message, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                    return rsa.SignData(message, hashName, RSASignaturePadding.Pkcs1);
                 }
             }
 
             RSACryptoServiceProvider rsaCsp = _certificate.PrivateKey as RSACryptoServiceProvider;
             if (rsaCsp != null)
             {
-                return rsaCsp.SignData(message, CryptoConfig.MapNameToOID("SHA256"));
+                return rsaCsp.SignData(message, CryptoConfig.MapNameToOID(hashName.Name));
             }
 
             throw new NotSupportedException("Bu sertifika icin RSA private key acilamadi.");

@@ -79,6 +79,11 @@ namespace VelriTia.Tests
             Assert.Equal(new[] { "ready", "signed", "error" }, Worker(Frame("validate", session), Frame("sign", sign), Frame("sign", other)));
             Account.AssertSigned(File.ReadAllBytes(Path.Combine(SigningPaths.PdfDirectory, "rapor-1.pdf")));
             Assert.False(File.Exists(Path.Combine(SigningPaths.PdfDirectory, "rapor-2.pdf")));
+
+            // Önbellekteki girişli oturum açıkken ikinci bir imzacı kartı yeniden okur.
+            new DesktopPdfSigner.PdfSigner.PdfSigner().ValidatePin(session);
+            Account.AssertSigned(new DesktopPdfSigner.PdfSigner.PdfSigner().SignPDF(session, Account.Pdf("Rapor 3")));
+            Pkcs11SignatureProvider.ClearSessionCache();
         }
 
         [Fact]
@@ -125,6 +130,10 @@ namespace VelriTia.Tests
             var request = new PdfRequestDTO { CertificateThumbprint = thumbprint, id = "depo" };
             signer.ValidatePin(request);
             Account.AssertSigned(signer.SignPDF(request, Account.Pdf("Depo raporu")));
+            var certificate = WindowsCertificateSignatureProvider.FromSelector(thumbprint).Certificate;
+            byte[] message = Account.Pdf("SHA-512");
+            Assert.True(certificate.GetRSAPublicKey().VerifyData(message, new WindowsStoreExternalSignature(certificate, "SHA-512").Sign(message),
+                System.Security.Cryptography.HashAlgorithmName.SHA512, System.Security.Cryptography.RSASignaturePadding.Pkcs1));
 
             Account.KeyMode(5, settings: SoftHsmCard.Mode("Esya"));
             Assert.Contains("ESYA", Assert.Throws<InvalidOperationException>(() => new DesktopPdfSigner.PdfSigner.PdfSigner().SignPDF(request, Account.Pdf("x"))).Message);
