@@ -24,10 +24,11 @@ private static string ProfilesFilePath => Path.Combine(
         /// <summary>
         /// Loads the stored profile store from disk, providing an empty store when the file is missing or invalid.
         /// </summary>
+        /// <param name="forUpdate">When true, a file that exists but cannot be read (locked or access denied) is reported instead of being read as an empty store, so that the caller's save does not overwrite it.</param>
         /// <returns>
         /// The deserialized ProfileStore containing saved profiles and the active profile id; an empty ProfileStore if the storage file does not exist or the content cannot be parsed.
         /// </returns>
-        public static ProfileStore LoadStore()
+        public static ProfileStore LoadStore(bool forUpdate = false)
         {
             try
             {
@@ -56,7 +57,7 @@ private static string ProfilesFilePath => Path.Combine(
 
                 return store;
             }
-            catch
+            catch (Exception ex) when (!forUpdate || !(ex is IOException || ex is UnauthorizedAccessException))
             {
                 return new ProfileStore();
             }
@@ -134,7 +135,7 @@ private static string ProfilesFilePath => Path.Combine(
             var profileId = BuildProfileId(siteConfig, session);
             lock (LockObject)
             {
-                var store = LoadStore();
+                var store = LoadStore(true);
                 var existing = store.Profiles.FirstOrDefault(item => item.Id == profileId);
                 var now = DateTime.Now.ToString("s");
 
@@ -182,13 +183,16 @@ private static string ProfilesFilePath => Path.Combine(
             RuntimeSiteConfig.SaveConfig(Clone(profile.SiteConfig));
             SessionManager.SaveSession(Clone(profile.Session));
 
-            var store = LoadStore();
-            var stored = store.Profiles.FirstOrDefault(item => item.Id == profile.Id);
-            if (stored != null)
+            lock (LockObject)
             {
-                stored.LastUsedAt = DateTime.Now.ToString("s");
-                store.ActiveProfileId = stored.Id;
-                SaveStore(store);
+                var store = LoadStore(true);
+                var stored = store.Profiles.FirstOrDefault(item => item.Id == profile.Id);
+                if (stored != null)
+                {
+                    stored.LastUsedAt = DateTime.Now.ToString("s");
+                    store.ActiveProfileId = stored.Id;
+                    SaveStore(store);
+                }
             }
         }
 
@@ -203,14 +207,17 @@ private static string ProfilesFilePath => Path.Combine(
                 return;
             }
 
-            var store = LoadStore();
-            store.Profiles.RemoveAll(profile => profile.Id == profileId);
-            if (store.ActiveProfileId == profileId)
+            lock (LockObject)
             {
-                store.ActiveProfileId = store.Profiles.FirstOrDefault()?.Id;
-            }
+                var store = LoadStore(true);
+                store.Profiles.RemoveAll(profile => profile.Id == profileId);
+                if (store.ActiveProfileId == profileId)
+                {
+                    store.ActiveProfileId = store.Profiles.FirstOrDefault()?.Id;
+                }
 
-            SaveStore(store);
+                SaveStore(store);
+            }
         }
 
         /// <summary>

@@ -428,6 +428,9 @@ namespace DesktopPdfSigner
                 case "vizyon_key":
                     return data.ApiKey;
                 case "desktop_user_id":
+                    return data.ExtraSettings != null && data.ExtraSettings.ContainsKey("desktop_user_id")
+                        ? data.ExtraSettings["desktop_user_id"]
+                        : data.UserId;
                 case "user_id":
                     return data.UserId;
                 case "desktop_route_id":

@@ -24,6 +24,10 @@ namespace VelriTia.Tests
                 Assert.Equal("Ayşe Yılmaz", config.UserName);
             }
             Assert.Throws<ArgumentException>(() => RuntimeSiteConfig.ParseKey(" "));
+
+            RuntimeSiteConfig.ApplyKey(json.Replace("\"user_id\"", "\"desktop_user_id\":\"12\",\"user_id\""));
+            Assert.Equal("12", RuntimeSiteConfig.DesktopUserId);
+            Assert.Equal("7", RuntimeSiteConfig.GetSetting("user_id"));
         }
 
         [Fact]
@@ -72,6 +76,15 @@ namespace VelriTia.Tests
             ProfileManager.ActivateProfile(key);
             Assert.False(RuntimeSiteConfig.IsDetay);
             Assert.Equal("token-5", SessionManager.CurrentSession.Token);
+
+            // Kilitli profil dosyası boş sayılıp üzerine yazılmaz.
+            string file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EImzaBireysel", "profiles.json");
+            using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                Assert.Throws<IOException>(() => ProfileManager.SaveOrUpdateProfile(detayConfig, detay.Session));
+                Assert.Throws<IOException>(() => ProfileManager.RemoveProfile(key.Id));
+            }
+            Assert.Equal(2, ProfileManager.LoadProfiles().Count);
 
             ProfileManager.RemoveProfile(key.Id);
             Assert.Equal(detay.Id, Assert.Single(ProfileManager.LoadProfiles()).Id);
