@@ -336,6 +336,7 @@ namespace DesktopPdfSigner
             string route = "imza-hatasi/" + formId + "/" + Uri.EscapeDataString(code);
             using (HttpResponseMessage response = await SendAsync(route, token, HttpMethod.Get, null, CancellationToken.None))
             {
+                await EnsureAcknowledgedAsync(response);
                 return true;
             }
         }
@@ -426,6 +427,7 @@ namespace DesktopPdfSigner
                     serino = serino, verilen = verilen, veren = veren, gDate = gDate
                 }), Encoding.UTF8, "application/json"), cancellation))
             {
+                await EnsureAcknowledgedAsync(response);
                 return true;
             }
         }

@@ -295,6 +295,7 @@ namespace DesktopPdfSigner
             {
                 components.Dispose();
             }
+            if (disposing) picLogo?.Image?.Dispose();
             base.Dispose(disposing);
         }
         

@@ -60,6 +60,7 @@ namespace DesktopPdfSigner
             catch (Exception ex)
             {
                 Console.WriteLine($"Oturum kaydetme hatasi: {ex.Message}");
+                throw;
             }
         }
 

@@ -149,6 +149,8 @@ namespace DesktopPdfSigner.PdfSigner
                     DesktopPdfSigner.Infrastructure.SignWorkerTrace.Mark("SIGNDETACHED_ERROR", signEx.GetType().Name + ": " + signEx.Message);
                     WriteLog("SignDetached HATA: " + signEx.Message);
                     WriteLog("StackTrace: " + signEx.StackTrace);
+                    pdfReader.Close();
+                    memoryStream.Close();
                     throw;
                 }
 
