@@ -104,6 +104,7 @@ namespace DesktopPdfSigner
             catch (Exception ex)
             {
                 Console.WriteLine($"Cikis hatasi: {ex.Message}");
+                throw;
             }
         }
 
