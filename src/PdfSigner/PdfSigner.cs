@@ -1,5 +1,5 @@
 using DesktopPdfSigner.DTO.PDFSignDTO;
-using DesktopPdfSigner.PdfSigner;
+using DesktopPdfSigner.Infrastructure;
 using DesktopPdfSigner.Signing;
 using iTextSharp.text.pdf;
 using iTextSharp.text.pdf.security;
@@ -35,7 +35,7 @@ namespace DesktopPdfSigner.PdfSigner
         {
             try
             {
-                DesktopPdfSigner.Infrastructure.AppLogger.Info("[PdfSigner] " + message);
+                AppLogger.Info("[PdfSigner] " + message);
             }
             catch { }
         }
@@ -77,7 +77,7 @@ namespace DesktopPdfSigner.PdfSigner
         {
             WriteLog("SignPDF basladi - ID: " + request?.id);
             WriteLog("PDF boyutu: " + (PDFContent != null ? PDFContent.Length : 0) + " bytes");
-            DesktopPdfSigner.Infrastructure.SignWorkerTrace.Mark("PDF_SIGN_START", "ID=" + request?.id + " PdfBytes=" + (PDFContent != null ? PDFContent.Length : 0));
+            SignWorkerTrace.Mark("PDF_SIGN_START", "ID=" + request?.id + " PdfBytes=" + (PDFContent != null ? PDFContent.Length : 0));
             if (PDFContent == null) throw new ArgumentNullException(nameof(PDFContent));
             if (request == null)
             {
@@ -88,39 +88,39 @@ namespace DesktopPdfSigner.PdfSigner
             try
             {
                 WriteLog("Sertifika seciliyor...");
-                DesktopPdfSigner.Infrastructure.SignWorkerTrace.Mark("SELECT_SIGNATURE_START", request?.id);
+                SignWorkerTrace.Mark("SELECT_SIGNATURE_START", request?.id);
                 SelectSignature(request, out var certificate, out var externalSignature);
-                DesktopPdfSigner.Infrastructure.SignWorkerTrace.Mark("SELECT_SIGNATURE_DONE", certificate?.Subject ?? "null");
+                SignWorkerTrace.Mark("SELECT_SIGNATURE_DONE", certificate?.Subject ?? "null");
                 WriteLog("Sertifika secildi: " + (certificate?.Subject ?? "null"));
 
                 WriteLog("Sertifika zinciri olusturuluyor...");
-                DesktopPdfSigner.Infrastructure.SignWorkerTrace.Mark("CHAIN_START", request?.id);
+                SignWorkerTrace.Mark("CHAIN_START", request?.id);
                 var x509Certificates = generateCertificateChain(certificate);
-                DesktopPdfSigner.Infrastructure.SignWorkerTrace.Mark("CHAIN_DONE", "Count=" + (x509Certificates != null ? x509Certificates.Length : 0));
+                SignWorkerTrace.Mark("CHAIN_DONE", "Count=" + (x509Certificates != null ? x509Certificates.Length : 0));
                 WriteLog("Zincir olusturuldu: " + (x509Certificates != null ? x509Certificates.Length : 0) + " sertifika");
 
-                var Bouncychain = chainToBouncyCastle(x509Certificates);
-                DesktopPdfSigner.Infrastructure.SignWorkerTrace.Mark("BOUNCY_CHAIN_DONE", "Count=" + (Bouncychain == null ? 0 : Bouncychain.Count));
+                var bouncyChain = chainToBouncyCastle(x509Certificates);
+                SignWorkerTrace.Mark("BOUNCY_CHAIN_DONE", "Count=" + (bouncyChain == null ? 0 : bouncyChain.Count));
                 WriteLog("BouncyCastle zinciri olusturuldu");
                 WriteLog("OCSP ve CRL devre disi; SignDetached bekleme yapmamasi icin yalnizca PDF imzasi gomulecek.");
                 ocsp = null;
                 crl = null;
 
                 WriteLog("PDF okunuyor...");
-                DesktopPdfSigner.Infrastructure.SignWorkerTrace.Mark("PDF_READER_START", request?.id);
+                SignWorkerTrace.Mark("PDF_READER_START", request?.id);
                 PdfReader pdfReader = new PdfReader(PDFContent);
-                DesktopPdfSigner.Infrastructure.SignWorkerTrace.Mark("PDF_READER_DONE", request?.id);
+                SignWorkerTrace.Mark("PDF_READER_DONE", request?.id);
                 WriteLog("PDF okundu");
 
                 WriteLog("PdfStamper olusturuluyor...");
-                DesktopPdfSigner.Infrastructure.SignWorkerTrace.Mark("PDF_STAMPER_START", request?.id);
+                SignWorkerTrace.Mark("PDF_STAMPER_START", request?.id);
                 MemoryStream memoryStream = new MemoryStream(); // Memory'de tutalım
                 PdfStamper pdfStamper = PdfStamper.CreateSignature(pdfReader, memoryStream, '\0');
 
                 PdfSignatureAppearance signatureAppearance = pdfStamper.SignatureAppearance;
 
                 crlList = new List<ICrlClient>();
-                DesktopPdfSigner.Infrastructure.SignWorkerTrace.Mark("PDF_STAMPER_DONE", request?.id);
+                SignWorkerTrace.Mark("PDF_STAMPER_DONE", request?.id);
                 WriteLog("PdfStamper olusturuldu. Output=MemoryStream");
 
                 try
@@ -129,24 +129,24 @@ namespace DesktopPdfSigner.PdfSigner
                         WriteLog("UYARI: signatureAppearance null");
                     if (externalSignature == null)
                         WriteLog("UYARI: externalSignature null");
-                    if (Bouncychain == null || Bouncychain.Count == 0)
+                    if (bouncyChain == null || bouncyChain.Count == 0)
                     {
-                        WriteLog("UYARI: Bouncychain null veya bos");
-                        Bouncychain = new List<X509Certificate>(); // Boş list ile devam et
+                        WriteLog("UYARI: bouncyChain null veya bos");
+                        bouncyChain = new List<X509Certificate>(); // Boş list ile devam et
                     }
 
                     WriteLog("SignDetached cagiriliyor. EstimatedSize=" + 32768);
-                    DesktopPdfSigner.Infrastructure.SignWorkerTrace.Mark("SIGNDETACHED_START", "EstimatedSize=" + 32768);
+                    SignWorkerTrace.Mark("SIGNDETACHED_START", "EstimatedSize=" + 32768);
                     lock (lockSign)
                     {
-                        MakeSignature.SignDetached(signatureAppearance, externalSignature, Bouncychain, crlList, ocsp, null, 32768, CryptoStandard.Cms);
+                        MakeSignature.SignDetached(signatureAppearance, externalSignature, bouncyChain, crlList, ocsp, null, 32768, CryptoStandard.Cms);
                     }
-                    DesktopPdfSigner.Infrastructure.SignWorkerTrace.Mark("SIGNDETACHED_DONE", request?.id);
+                    SignWorkerTrace.Mark("SIGNDETACHED_DONE", request?.id);
                     WriteLog("SignDetached tamamlandi");
                 }
                 catch (Exception signEx)
                 {
-                    DesktopPdfSigner.Infrastructure.SignWorkerTrace.Mark("SIGNDETACHED_ERROR", signEx.GetType().Name + ": " + signEx.Message);
+                    SignWorkerTrace.Mark("SIGNDETACHED_ERROR", signEx.GetType().Name + ": " + signEx.Message);
                     WriteLog("SignDetached HATA: " + signEx.Message);
                     WriteLog("StackTrace: " + signEx.StackTrace);
                     pdfReader.Close();
@@ -155,19 +155,19 @@ namespace DesktopPdfSigner.PdfSigner
                 }
 
                 pdfStamper.Close();
-                DesktopPdfSigner.Infrastructure.SignWorkerTrace.Mark("PDF_STAMPER_CLOSE_DONE", request?.id);
+                SignWorkerTrace.Mark("PDF_STAMPER_CLOSE_DONE", request?.id);
                 pdfReader.Close();
                 WriteLog("PdfStamper kapatildi");
 
                 var signedPdf = memoryStream.ToArray();
                 memoryStream.Close();
-                DesktopPdfSigner.Infrastructure.SignWorkerTrace.Mark("PDF_SIGN_DONE", "SignedBytes=" + signedPdf.Length);
+                SignWorkerTrace.Mark("PDF_SIGN_DONE", "SignedBytes=" + signedPdf.Length);
                 WriteLog("Imzali PDF boyutu: " + signedPdf.Length + " bytes");
                 return signedPdf;
             }
             catch (Exception ex)
             {
-                DesktopPdfSigner.Infrastructure.SignWorkerTrace.Mark("PDF_SIGN_ERROR", ex.GetType().Name + ": " + ex.Message);
+                SignWorkerTrace.Mark("PDF_SIGN_ERROR", ex.GetType().Name + ": " + ex.Message);
                 WriteLog("SignPDF GENEL HATA: " + ex.Message);
                 WriteLog("StackTrace: " + ex.StackTrace);
                 throw;
@@ -179,7 +179,7 @@ namespace DesktopPdfSigner.PdfSigner
         /// </summary>
         public static Task PostErrorAsync(string phase, string ignoredDetail)
         {
-            DesktopPdfSigner.Infrastructure.AppLogger.Warn("İmza aşaması tamamlanamadı: " + phase);
+            AppLogger.Warn("İmza aşaması tamamlanamadı: " + phase);
             return Task.CompletedTask;
         }
 
@@ -195,7 +195,7 @@ namespace DesktopPdfSigner.PdfSigner
             return bouncyList;
         }
 
-        private void SelectSignature(PdfRequestDTO request, out X509Certificate2 CERTIFICATE, out IExternalSignature externalSignature)
+        private void SelectSignature(PdfRequestDTO request, out X509Certificate2 certificate, out IExternalSignature externalSignature)
         {
             WriteLog("SelectSignature basladi - Mode: " + SigningSettings.Mode + " Slot: " + request.slot);
             
@@ -224,15 +224,15 @@ namespace DesktopPdfSigner.PdfSigner
                     WriteLog("Imza provider cache yenilendi.");
                 }
 
-                CERTIFICATE = provider.Certificate;
+                certificate = provider.Certificate;
                 externalSignature = provider.ExternalSignature;
-                WriteLog("SelectSignature tamamlandi - Sertifika: " + WindowsCertificateSignatureProvider.FormatCertificate(CERTIFICATE));
+                WriteLog("SelectSignature tamamlandi - Sertifika: " + WindowsCertificateSignatureProvider.FormatCertificate(certificate));
             }
             catch (Exception ex)
             {
                 WriteLog("SelectSignature HATA: " + ex.Message);
                 WriteLog("StackTrace: " + ex.StackTrace);
-                CERTIFICATE = null;
+                certificate = null;
                 externalSignature = null;
                 throw;
             }
