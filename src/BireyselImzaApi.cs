@@ -117,9 +117,9 @@ namespace DesktopPdfSigner
                     var result = JObject.Parse(await response.Content.ReadAsStringAsync());
                     JToken user = result["user"];
                     string token = result["token"] == null ? null : result["token"].ToString();
-                    int? userToken = user == null || user["id"] == null
+                    int? returnedUserId = user == null || user["id"] == null
                         ? (int?)null : user["id"].Value<int>();
-                    int verifiedId = userToken.GetValueOrDefault();
+                    int verifiedId = returnedUserId.GetValueOrDefault();
                     JToken verified = result["success"];
                     if (verified == null || !verified.Value<bool>() ||
                         verifiedId != userId || string.IsNullOrWhiteSpace(token))
@@ -225,7 +225,7 @@ namespace DesktopPdfSigner
                 if (queueCache.TryGetValue(cacheKey, out cached) &&
                     DateTimeOffset.UtcNow < cached.Item1) return cached.Item2;
                 string route = Setting("queue_endpoint", "api/imzalanacak-veriler");
-                var builder = new System.UriBuilder(ApiTransport.Resolve(website, route));
+                var builder = new UriBuilder(ApiTransport.Resolve(website, route));
                 var query = System.Web.HttpUtility.ParseQueryString(builder.Query);
                 query["user_id"] = userId.ToString(); query["status"] = "1"; query["unsigned"] = "1";
                 query["imzalanmamis"] = "1"; query["include_report_fields"] = "1"; query["desktop"] = "1"; query["limit"] = "10000";
@@ -487,7 +487,7 @@ namespace DesktopPdfSigner
             string raporAdi = ReadString(item, "rapor_adi", "rapor_name", "report_name", "belge_adi", "document_name", "name", "form_adi", "form_name", "form.form_name");
             int? projectId = ReadIntNullable(item, "proje_id", "project_id", "project.id", "proje.id");
 
-            var belge = new BelgeItem
+            return new BelgeItem
             {
                 Id = id,
                 UserId = ReadInt(item, "user_id", "user.id", "imzaci_user_id"),
@@ -512,8 +512,6 @@ namespace DesktopPdfSigner
                 ImzaciTc = ReadString(item, "imzaci_tc", "signer_tc", "tc", "user_tc"),
                 RaporTc = ReadString(item, "rapor_tc", "report_tc", "form_user_tc", "yapilan_form_user_tc")
             };
-
-            return belge;
         }
 
         private static int? ReadImzaRecordStatus(JToken item)
