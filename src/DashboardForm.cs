@@ -162,8 +162,6 @@ namespace DesktopPdfSigner
                 series.Color = Color.FromArgb(0, 122, 204);
                 series.BorderWidth = 0;
                 
-                var monthlyData = loadedMonths;
-                
                 // Son 12 aya göre grafik (eksik aylar 0)
                 DateTime now = DateTime.Now;
                 for (int i = 11; i >= 0; i--)
@@ -172,7 +170,7 @@ namespace DesktopPdfSigner
                     int year = targetDate.Year;
                     int month = targetDate.Month;
                     
-                    var data = monthlyData.Find(m => m.Year == year && m.Month == month);
+                    var data = loadedMonths.Find(m => m.Year == year && m.Month == month);
                     int count = data?.Count ?? 0;
                     string monthName = GetMonthName(month);
                     
@@ -199,9 +197,7 @@ namespace DesktopPdfSigner
             {
                 listViewHistory.Items.Clear();
                 
-                var history = loadedHistory;
-                
-                foreach (var item in history)
+                foreach (var item in loadedHistory)
                 {
                     var listItem = new ListViewItem(item.SignedAtFormatted);
                     listItem.SubItems.Add(item.FormId.ToString());
@@ -230,7 +226,7 @@ namespace DesktopPdfSigner
                     listViewHistory.Items.Add(listItem);
                 }
                 
-                if (history.Count == 0)
+                if (loadedHistory.Count == 0)
                 {
                     var emptyItem = new ListViewItem("Henuz imza kaydi yok");
                     emptyItem.ForeColor = Color.FromArgb(100, 100, 100);
