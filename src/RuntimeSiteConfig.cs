@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Web;
@@ -548,14 +549,14 @@ namespace DesktopPdfSigner
             byte[] iv = payloadBytes.Take(16).ToArray();
             byte[] encryptedData = payloadBytes.Skip(16).ToArray();
 
-            using (var sha = System.Security.Cryptography.SHA256.Create())
-            using (var aes = System.Security.Cryptography.Aes.Create())
+            using (var sha = SHA256.Create())
+            using (var aes = Aes.Create())
             {
                 byte[] keyBytes = sha.ComputeHash(Encoding.UTF8.GetBytes(secretKey)).Take(32).ToArray();
                 aes.Key = keyBytes;
                 aes.IV = iv;
-                aes.Mode = System.Security.Cryptography.CipherMode.CBC;
-                aes.Padding = System.Security.Cryptography.PaddingMode.PKCS7;
+                aes.Mode = CipherMode.CBC;
+                aes.Padding = PaddingMode.PKCS7;
 
                 using (var decryptor = aes.CreateDecryptor())
                 {

@@ -1,4 +1,5 @@
 using System;
+using System.Security.Cryptography;
 using DesktopPdfSigner.Infrastructure;
 using iTextSharp.text.pdf.security;
 using Net.Pkcs11Interop.Common;
@@ -92,16 +93,16 @@ namespace DesktopPdfSigner.Signing
             switch (normalized)
             {
                 case "SHA1":
-                    using (System.Security.Cryptography.SHA1 sha1 = System.Security.Cryptography.SHA1.Create())
+                    using (SHA1 sha1 = SHA1.Create())
                         return sha1.ComputeHash(message);
                 case "SHA384":
-                    using (System.Security.Cryptography.SHA384 sha384 = System.Security.Cryptography.SHA384.Create())
+                    using (SHA384 sha384 = SHA384.Create())
                         return sha384.ComputeHash(message);
                 case "SHA512":
-                    using (System.Security.Cryptography.SHA512 sha512 = System.Security.Cryptography.SHA512.Create())
+                    using (SHA512 sha512 = SHA512.Create())
                         return sha512.ComputeHash(message);
                 default:
-                    using (System.Security.Cryptography.SHA256 sha256 = System.Security.Cryptography.SHA256.Create())
+                    using (SHA256 sha256 = SHA256.Create())
                         return sha256.ComputeHash(message);
             }
         }

@@ -1,7 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -122,7 +126,7 @@ namespace DesktopPdfSigner.Signing
             Console.SetOut(TextWriter.Null);
             try
             {
-                var security = new SignatureManager.SignatureManager();
+                var signatureManager = new SignatureManager.SignatureManager();
                 PdfRequestDTO session = null;
                 string line;
                 while ((line = Console.ReadLine()) != null)
@@ -142,7 +146,7 @@ namespace DesktopPdfSigner.Signing
                     if (frame.Command == "validate" && session == null && request.pdfContent == null)
                     {
                         if (validate != null) validate(request);
-                        else security.ValidatePin(request);
+                        else signatureManager.ValidatePin(request);
                         session = request;
                         protocol.WriteLine("ready");
                         protocol.Flush();
@@ -154,7 +158,7 @@ namespace DesktopPdfSigner.Signing
                         request.DonglePassword == session.DonglePassword)
                     {
                         if (sign != null) sign(request);
-                        else security.SignPdf(request);
+                        else signatureManager.SignPdf(request);
                         protocol.WriteLine("signed");
                         protocol.Flush();
                         continue;
@@ -201,16 +205,16 @@ namespace DesktopPdfSigner.Signing
 
         private static string Setting(string key)
         {
-            return RuntimeSiteConfig.GetSetting(key, System.Configuration.ConfigurationManager.AppSettings[key]);
+            return RuntimeSiteConfig.GetSetting(key, ConfigurationManager.AppSettings[key]);
         }
 
-        private static CardInfo Describe(System.Security.Cryptography.X509Certificates.X509Certificate2 certificate, string terminal, int index)
+        private static CardInfo Describe(X509Certificate2 certificate, string terminal, int index)
         {
-            string subject = certificate.GetNameInfo(System.Security.Cryptography.X509Certificates.X509NameType.SimpleName, false);
-            var match = System.Text.RegularExpressions.Regex.Match(
+            string subject = certificate.GetNameInfo(X509NameType.SimpleName, false);
+            var match = Regex.Match(
                 certificate.Subject,
                 @"(?:SERIALNUMBER|TCKN|TC)\s*=\s*(\d{11})",
-                System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                RegexOptions.IgnoreCase);
             return new CardInfo
             {
                 Index = index,
@@ -226,13 +230,13 @@ namespace DesktopPdfSigner.Signing
     internal sealed class ChildProcessJob : IDisposable
     {
         private IntPtr handle;
-        [System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
         private static extern IntPtr CreateJobObject(IntPtr attributes, string name);
-        [System.Runtime.InteropServices.DllImport("kernel32.dll")]
+        [DllImport("kernel32.dll")]
         private static extern bool SetInformationJobObject(IntPtr job, int infoClass, IntPtr info, uint length);
-        [System.Runtime.InteropServices.DllImport("kernel32.dll")]
+        [DllImport("kernel32.dll")]
         private static extern bool AssignProcessToJobObject(IntPtr job, IntPtr process);
-        [System.Runtime.InteropServices.DllImport("kernel32.dll")]
+        [DllImport("kernel32.dll")]
         private static extern bool CloseHandle(IntPtr handle);
 
         public ChildProcessJob()
@@ -241,18 +245,18 @@ namespace DesktopPdfSigner.Signing
             if (handle == IntPtr.Zero) throw new InvalidOperationException("Kart işlemi başlatılamadı.");
             var info = new ExtendedLimit();
             info.Basic.LimitFlags = 0x2000; // KILL_ON_JOB_CLOSE
-            int length = System.Runtime.InteropServices.Marshal.SizeOf(info);
-            IntPtr data = System.Runtime.InteropServices.Marshal.AllocHGlobal(length);
+            int length = Marshal.SizeOf(info);
+            IntPtr data = Marshal.AllocHGlobal(length);
             try
             {
-                System.Runtime.InteropServices.Marshal.StructureToPtr(info, data, false);
+                Marshal.StructureToPtr(info, data, false);
                 if (!SetInformationJobObject(handle, 9, data, (uint)length))
                 {
                     Dispose();
                     throw new InvalidOperationException("Kart işlemi yaşam süresi yönetilemedi.");
                 }
             }
-            finally { System.Runtime.InteropServices.Marshal.FreeHGlobal(data); }
+            finally { Marshal.FreeHGlobal(data); }
         }
         public void Attach(Process process)
         {
