@@ -49,9 +49,7 @@ namespace DesktopPdfSigner.Signing {
         public static CertificateLocation ResolvePublicCertificateLocation(string certificateSelector, string libraryPath, string tokenSelector, string slotSelector) {
             var resolvedLibraryPath = ResolveLibraryPath(libraryPath);
             lock (Pkcs11Lock) {
-                ClearSessionCacheLocked();
-                var factories = new Pkcs11InteropFactories();
-                using (var pkcs11 = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, resolvedLibraryPath, AppType.MultiThreaded)) {
+                using (var pkcs11 = LoadLibraryLocked(resolvedLibraryPath)) {
                     var publicCandidates = ReadCertificateCandidatesFromMatchingSlots(pkcs11, tokenSelector, slotSelector).Where(c => IsUsableCertificate(c.Certificate)).ToList();
                     LogCertificateCandidates("[PKCS11] Public sertifika", publicCandidates);
                     if (publicCandidates.Count == 0) {
@@ -84,9 +82,7 @@ namespace DesktopPdfSigner.Signing {
         public static List<X509Certificate2> GetPublicCertificates(string libraryPath, string tokenSelector, string slotSelector) {
             var resolvedLibraryPath = ResolveLibraryPath(libraryPath);
             lock (Pkcs11Lock) {
-                ClearSessionCacheLocked();
-                var factories = new Pkcs11InteropFactories();
-                using (var pkcs11 = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, resolvedLibraryPath, AppType.MultiThreaded)) {
+                using (var pkcs11 = LoadLibraryLocked(resolvedLibraryPath)) {
                     var slots = pkcs11.GetSlotList(SlotsType.WithTokenPresent).Where(s => MatchesSlot(s, tokenSelector, slotSelector)).ToList();
                     var certificates = new List<X509Certificate2>();
                     foreach (var slot in slots) {
@@ -102,9 +98,7 @@ namespace DesktopPdfSigner.Signing {
         public static List<CertificateLocation> GetPublicCertificateLocations(string libraryPath, string tokenSelector, string slotSelector) {
             var resolvedLibraryPath = ResolveLibraryPath(libraryPath);
             lock (Pkcs11Lock) {
-                ClearSessionCacheLocked();
-                var factories = new Pkcs11InteropFactories();
-                using (var pkcs11 = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, resolvedLibraryPath, AppType.MultiThreaded)) {
+                using (var pkcs11 = LoadLibraryLocked(resolvedLibraryPath)) {
                     return ReadCertificateCandidatesFromMatchingSlots(pkcs11, tokenSelector, slotSelector).Where(c => IsUsableCertificate(c.Certificate)).Select(ToLocation).ToList();
                 }
             }
@@ -149,11 +143,8 @@ namespace DesktopPdfSigner.Signing {
                 return cachedSession;
             }
 
-            ClearSessionCacheLocked();
-
-            var factories = new Pkcs11InteropFactories();
             SignWorkerTrace.Mark("PKCS11_LIBRARY_LOAD_START", libraryPath);
-            var library = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, libraryPath, AppType.MultiThreaded);
+            var library = LoadLibraryLocked(libraryPath);
             SignWorkerTrace.Mark("PKCS11_LIBRARY_LOAD_DONE", libraryPath);
             try {
                 var slot = ResolveSlot(library, tokenSelector, slotSelector);
@@ -186,7 +177,13 @@ namespace DesktopPdfSigner.Signing {
             }
         }
 
-        // Kutuphane yeniden yuklenmeden once cagrilir: kapanan kutuphane (C_Finalize) onbellekteki oturumu da gecersiz kilar.
+        // Kutuphane her yuklenisten once onbellekteki oturumu birakir: kapanan kutuphane (C_Finalize) o oturumu da gecersiz kilar.
+        private static IPkcs11Library LoadLibraryLocked(string libraryPath) {
+            ClearSessionCacheLocked();
+            var factories = new Pkcs11InteropFactories();
+            return factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, libraryPath, AppType.MultiThreaded);
+        }
+
         private static void ClearSessionCacheLocked() {
             if (cachedSession == null) {
                 return;
@@ -252,9 +249,7 @@ namespace DesktopPdfSigner.Signing {
             }
 
             lock (Pkcs11Lock) {
-                ClearSessionCacheLocked();
-                var factories = new Pkcs11InteropFactories();
-                using (var pkcs11 = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, libraryPath, AppType.MultiThreaded)) {
+                using (var pkcs11 = LoadLibraryLocked(libraryPath)) {
                     var slot = ResolveSlot(pkcs11, tokenSelector, slotSelector);
                     using (var session = slot.OpenSession(SessionType.ReadOnly)) {
                         return action(session);
@@ -284,9 +279,7 @@ namespace DesktopPdfSigner.Signing {
         private static CertificateCandidate FindCertificate(string libraryPath, string pin, string selector, string tokenSelector, string slotSelector) {
             CertificateCandidate selected;
             lock (Pkcs11Lock) {
-                ClearSessionCacheLocked();
-                var factories = new Pkcs11InteropFactories();
-                using (var pkcs11 = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, libraryPath, AppType.MultiThreaded)) {
+                using (var pkcs11 = LoadLibraryLocked(libraryPath)) {
                     var signingCandidates = ReadCertificateCandidatesFromMatchingSlots(pkcs11, tokenSelector, slotSelector).Where(c => IsUsableCertificate(c.Certificate)).ToList();
                     signingCandidates = !string.IsNullOrWhiteSpace(selector) ? signingCandidates.Where(c => MatchesSelector(c, selector)).ToList() : signingCandidates;
                     if (signingCandidates.Count != 1) {
